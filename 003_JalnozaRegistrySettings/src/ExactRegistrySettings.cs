@@ -187,7 +187,7 @@ namespace Jalnoza.RegistrySettings
 
             // The named mutex is held for the whole generate-and-write step, and the using block
             // releases it even when the write throws.
-            using (GlobalMutex.Acquire(TimeSpan.FromSeconds(5), "ExactInstallationIdPopulation"))
+            using (Jalnoza.GlobalMutex.GlobalMutex.Acquire(TimeSpan.FromSeconds(5), "ExactInstallationIdPopulation"))
             {
                 try
                 {
@@ -242,7 +242,7 @@ namespace Jalnoza.RegistrySettings
                 throw new InvalidOperationException("GetInstallationSecret can only be used on the Exact server");
             }
 
-            using (GlobalMutex.Acquire(TimeSpan.FromSeconds(5), "ExactInstallationSecretPopulation"))
+            using (Jalnoza.GlobalMutex.GlobalMutex.Acquire(TimeSpan.FromSeconds(5), "ExactInstallationSecretPopulation"))
             {
                 if (Guid.TryParse(ExactRegistrySettingsHelper.ReadExactServerRegistryKey("Secret")?.ToString() ?? "", out var existingSecret))
                 {
@@ -482,10 +482,11 @@ namespace Jalnoza.RegistrySettings
 
             ExactRegistrySettingsHelper.WriteExactServerRegistryKey(workstation.Name, "Workstations", sanitizedWorkstationName, "Name");
 
-            // The version is written in Release format, and only when that text is non-blank, so a
-            // null or blank version leaves the stored one alone.
-            if (!string.IsNullOrWhiteSpace(workstation.CurrentVersion?.ToString(ExactVersioning.VersionFormat.Release)))
-                ExactRegistrySettingsHelper.WriteExactServerRegistryKey(workstation.CurrentVersion.ToString(ExactVersioning.VersionFormat.Release), "Workstations", sanitizedWorkstationName, "Version");
+            // The version is written in FullProductVersion format, which GetWorkstations parses
+            // back whole, and only when that text is non-blank, so a null or blank version leaves
+            // the stored one alone.
+            if (!string.IsNullOrWhiteSpace(workstation.CurrentVersion?.ToString(ExactVersioning.VersionFormat.FullProductVersion)))
+                ExactRegistrySettingsHelper.WriteExactServerRegistryKey(workstation.CurrentVersion.ToString(ExactVersioning.VersionFormat.FullProductVersion), "Workstations", sanitizedWorkstationName, "Version");
 
             // Timestamps use the round-trip "O" format so GetWorkstations can parse them back with
             // their offset; DateTimeOffset.MinValue means unset on both sides.

@@ -9,6 +9,7 @@ namespace Jalnoza.RegistrySettings
         Downloading,
         Installing,
         Failed,
-        Offline
+        Offline,
+        None
     }
 }

@@ -70,6 +70,24 @@ namespace Jalnoza.Tests
         }
 
         [Fact]
+        public void InstalledVersionComesFromDentDll()
+        {
+            // The build copies the stand-in dent.dll (stubs/Dent) beside the test assembly.
+            var withDent = AppDomain.CurrentDomain.BaseDirectory;
+            var withoutDent = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+
+            _settings.SetServerInstallRoot(withDent);
+            Assert.Equal("1.12.3.0.45", _settings.GetExactVersion().ToString(VersionFormat.FullProductVersion));
+
+            _settings.SetServerInstallRoot(withoutDent);
+            Assert.Throws<FileNotFoundException>(() => _settings.GetExactVersion());
+
+            _settings.SetWorkstationInstallRoot(withDent);
+            Assert.Equal("1.12.3.0.45", _settings.GetExactVersion().ToString(VersionFormat.FullProductVersion));
+            Directory.Delete(withoutDent);
+        }
+
+        [Fact]
         public void SourceDirectoriesComeFromTheToolboxKey()
         {
             Assert.Null(_settings.GetSourceStagingDirectory());

@@ -112,10 +112,10 @@ namespace Jalnoza.Tests
 
         private string UseChocolateyConfig(string sources)
         {
-            var install = Directory.CreateDirectory(Path.Combine(_folder, "choco", "config")).Parent.FullName;
-            File.WriteAllText(Path.Combine(install, "config", "Chocolatey.config"), $"<chocolatey><config /><sources>{sources}</sources></chocolatey>");
-            Environment.SetEnvironmentVariable("ChocolateyInstall", install);
-            return Path.Combine(install, "config", "Chocolatey.config");
+            var configFile = Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "choco", "config")).FullName, "Chocolatey.config");
+            File.WriteAllText(configFile, $"<chocolatey><config /><sources>{sources}</sources></chocolatey>");
+            Environment.SetEnvironmentVariable("ChocolateyInstall", Path.Combine(_folder, "choco"));
+            return configFile;
         }
 
         private static XElement ReleaseRing(string configFile) =>

@@ -162,7 +162,7 @@ namespace Jalnoza.ChocolateyInterop
         {
             var package = await GetLatestPackage(feedLocation, id);
             // Callers get only the version; the other fields are dropped.
-            return package.Version;
+            return package?.Version;
         }
 
         private static string GetUriForVersionsInDescendingOrder(string feedLocation, string id, int maximumAmount = 20)
@@ -358,7 +358,7 @@ namespace Jalnoza.ChocolateyInterop
             var packageInFeed = await GetLatestPackage(feedLocation, id);
             // Compares only the newest version in the feed. Example: feed 1.2.0 against current
             // 1.1.9 gives true; equal versions give false.
-            return packageInFeed.Version > currentVersion;
+            return packageInFeed?.Version > currentVersion;
         }
 
         public string GetFeedName(string feedUri)

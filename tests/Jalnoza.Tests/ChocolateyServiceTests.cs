@@ -97,6 +97,8 @@ namespace Jalnoza.Tests
             Assert.Null(unknown.Identifier);
             Assert.Null(unknown.Version);
             Assert.Empty(await _service.GetVersionsInFeed(_feed, "Other", 10));
+            Assert.Null(await _service.GetLatestVersion(_folder, "Other"));
+            Assert.False(await _service.IsUpdateAvailable(_folder, "Other", new Version(1, 0)));
         }
 
         [Fact]

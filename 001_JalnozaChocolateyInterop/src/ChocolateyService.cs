@@ -91,39 +91,41 @@ namespace Jalnoza.ChocolateyInterop
         {
             // The query filters on IsLatestVersion, so the feed is expected to return only the
             // newest entry.
-            var response = await _client.Value.GetAsync(GetUriForLatestVersion(feedLocation, id));
-            // HTTP error statuses throw here, before any XML is parsed.
-            response.EnsureSuccessStatusCode();
-            XElement root;
-            try
+            using (var response = await _client.Value.GetAsync(GetUriForLatestVersion(feedLocation, id)))
             {
-                using (Stream stream = await response.Content.ReadAsStreamAsync())
+                // HTTP error statuses throw here, before any XML is parsed.
+                response.EnsureSuccessStatusCode();
+                XElement root;
+                try
                 {
-                    root = XElement.Load(stream);
+                    using (Stream stream = await response.Content.ReadAsStreamAsync())
+                    {
+                        root = XElement.Load(stream);
+                    }
                 }
-            }
-            catch (Exception e)
-            {
-                var uri = GetUriForLatestVersion(feedLocation, id);
-                var content = await response.Content.ReadAsStringAsync();
-                throw new FormatException("Response from " + uri + " was not valid XML. Cannot continue. Raw content string: " + content, e);
-            }
+                catch (Exception e)
+                {
+                    var uri = GetUriForLatestVersion(feedLocation, id);
+                    var content = await response.Content.ReadAsStringAsync();
+                    throw new FormatException("Response from " + uri + " was not valid XML. Cannot continue. Raw content string: " + content, e);
+                }
 
-            // Names are compared by local name only, so the Atom and OData namespaces need not be
-            // known. The last entry is taken if several arrive.
-            var element = root?.Elements().LastOrDefault(element1 => element1.Name.LocalName == "entry");
-            var property = element?.Descendants().FirstOrDefault(d => d.Name.LocalName == "properties");
-            // With no entry or no properties, every string is null, Published falls back to
-            // DateTimeOffset.MinValue and Version to null.
-            return new ChocolateyPackage
-            {
-                Identifier = GetPropertyValueByName(property, "Id"),
-                Published = DateTimeOffset.TryParse(GetPropertyValueByName(property, "Published"), out DateTimeOffset published) ? published : DateTimeOffset.MinValue,
-                Title = GetPropertyValueByName(property, "Title"),
-                Version = Version.TryParse(GetPropertyValueByName(property, "Version") ?? string.Empty, out Version version) ? version : null,
-                Description = GetPropertyValueByName(property, "Description"),
-                ReleaseNotes = GetPropertyValueByName(property, "ReleaseNotes"),
-            };
+                // Names are compared by local name only, so the Atom and OData namespaces need not be
+                // known. The last entry is taken if several arrive.
+                var element = root?.Elements().LastOrDefault(element1 => element1.Name.LocalName == "entry");
+                var property = element?.Descendants().FirstOrDefault(d => d.Name.LocalName == "properties");
+                // With no entry or no properties, every string is null, Published falls back to
+                // DateTimeOffset.MinValue and Version to null.
+                return new ChocolateyPackage
+                {
+                    Identifier = GetPropertyValueByName(property, "Id"),
+                    Published = DateTimeOffset.TryParse(GetPropertyValueByName(property, "Published"), out DateTimeOffset published) ? published : DateTimeOffset.MinValue,
+                    Title = GetPropertyValueByName(property, "Title"),
+                    Version = Version.TryParse(GetPropertyValueByName(property, "Version") ?? string.Empty, out Version version) ? version : null,
+                    Description = GetPropertyValueByName(property, "Description"),
+                    ReleaseNotes = GetPropertyValueByName(property, "ReleaseNotes"),
+                };
+            }
         }
 
         /// <summary>
@@ -213,38 +215,40 @@ namespace Jalnoza.ChocolateyInterop
 
         private static async Task<IEnumerable<ChocolateyPackage>> GetPackagesFromOnlineFeed(string feedLocation, string id, int maximumAmount)
         {
-            var response = await _client.Value.GetAsync(GetUriForVersionsInDescendingOrder(feedLocation, id, maximumAmount));
-            response.EnsureSuccessStatusCode();
-            XElement root;
-            try
+            using (var response = await _client.Value.GetAsync(GetUriForVersionsInDescendingOrder(feedLocation, id, maximumAmount)))
             {
-                using (Stream stream = await response.Content.ReadAsStreamAsync())
+                response.EnsureSuccessStatusCode();
+                XElement root;
+                try
                 {
-                    root = XElement.Load(stream);
+                    using (Stream stream = await response.Content.ReadAsStreamAsync())
+                    {
+                        root = XElement.Load(stream);
+                    }
                 }
-            }
-            catch (Exception e)
-            {
-                var uri = GetUriForVersionsInDescendingOrder(feedLocation, id, maximumAmount);
-                var content = await response.Content.ReadAsStringAsync();
-                throw new FormatException("Response from " + uri + " was not valid XML. Cannot continue. Raw content string: " + content, e);
-            }
+                catch (Exception e)
+                {
+                    var uri = GetUriForVersionsInDescendingOrder(feedLocation, id, maximumAmount);
+                    var content = await response.Content.ReadAsStringAsync();
+                    throw new FormatException("Response from " + uri + " was not valid XML. Cannot continue. Raw content string: " + content, e);
+                }
 
-            // Collects the properties element of every entry, keeping the newest-first order the
-            // server returned.
-            var properties = root?.Elements().Where(element => element.Name.LocalName == "entry").Descendants().Where(d => d.Name.LocalName == "properties");
-            // The Select is deferred, so each package is built only when the caller enumerates the
-            // result, and again on each new enumeration.
-            var packages = properties.Select(property => new ChocolateyPackage
-            {
-                Identifier = GetPropertyValueByName(property, "Id"),
-                Published = DateTimeOffset.TryParse(GetPropertyValueByName(property, "Published"), out DateTimeOffset published) ? published : DateTimeOffset.MinValue,
-                Title = GetPropertyValueByName(property, "Title"),
-                Version = Version.TryParse(GetPropertyValueByName(property, "Version") ?? string.Empty, out Version version) ? version : null,
-                Description = GetPropertyValueByName(property, "Description"),
-                ReleaseNotes = GetPropertyValueByName(property, "ReleaseNotes"),
-            });
-            return packages;
+                // Collects the properties element of every entry, keeping the newest-first order the
+                // server returned.
+                var properties = root?.Elements().Where(element => element.Name.LocalName == "entry").Descendants().Where(d => d.Name.LocalName == "properties");
+                // The Select is deferred, so each package is built only when the caller enumerates the
+                // result, and again on each new enumeration.
+                var packages = properties.Select(property => new ChocolateyPackage
+                {
+                    Identifier = GetPropertyValueByName(property, "Id"),
+                    Published = DateTimeOffset.TryParse(GetPropertyValueByName(property, "Published"), out DateTimeOffset published) ? published : DateTimeOffset.MinValue,
+                    Title = GetPropertyValueByName(property, "Title"),
+                    Version = Version.TryParse(GetPropertyValueByName(property, "Version") ?? string.Empty, out Version version) ? version : null,
+                    Description = GetPropertyValueByName(property, "Description"),
+                    ReleaseNotes = GetPropertyValueByName(property, "ReleaseNotes"),
+                });
+                return packages;
+            }
         }
 
         public async Task<IEnumerable<Version>> GetVersionsInFeed(string feedLocation, string id, int maximumAmount)

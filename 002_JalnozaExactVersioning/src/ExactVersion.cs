@@ -184,11 +184,12 @@ namespace Jalnoza.ExactVersioning
 
         /// <summary>
         /// The conversion goes through the four-part Chocolatey text, so Patch is lost and
-        /// System.Version receives Major.Minor.Schema.Revision.
+        /// System.Version receives Major.Minor.Schema.Revision; the blank version, which formats as
+        /// null, gives 0.0.0.0.
         /// </summary>
         public static implicit operator Version( ExactVersion v )
         {
-            return new Version( v.ToString( VersionFormat.Chocolatey ) );
+            return new Version( v.ToString( VersionFormat.Chocolatey ) ?? "0.0.0.0" );
         }
 
         #region Comparison and Equality

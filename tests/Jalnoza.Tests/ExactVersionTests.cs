@@ -60,6 +60,7 @@ namespace Jalnoza.Tests
         {
             Assert.True(new ExactVersion(" ").IsBlank());
             Assert.Null(ExactVersion.Blank.ToString(VersionFormat.Chocolatey));
+            Assert.Equal(new Version(0, 0, 0, 0), (Version)new ExactVersion(""));
             Assert.False(((ExactVersion)null).IsBlank());
             Assert.Throws<ArgumentOutOfRangeException>(() => new ExactVersion("1.0.0.0.1").ToString((VersionFormat)99));
         }

@@ -186,9 +186,15 @@ namespace Jalnoza.RegistrySettings
             }
 
             // The named mutex is held for the whole generate-and-write step, and the using block
-            // releases it even when the write throws.
+            // releases it even when the write throws. The value is read again inside it, so a
+            // process that waited on the mutex returns the identifier the first one wrote.
             using (Jalnoza.GlobalMutex.GlobalMutex.Acquire(TimeSpan.FromSeconds(5), "ExactInstallationIdPopulation"))
             {
+                if (Guid.TryParse(ExactRegistrySettingsHelper.ReadExactServerRegistryKey("UniqueIdentifier")?.ToString() ?? "", out existingGuid))
+                {
+                    return existingGuid;
+                }
+
                 try
                 {
                     var guid = Guid.NewGuid();
@@ -502,8 +508,9 @@ namespace Jalnoza.RegistrySettings
                 ExactRegistrySettingsHelper.WriteExactServerRegistryKey(workstation.StatusInstallationStarted.ToString("O"), "Workstations", sanitizedWorkstationName, "StatusInstallationStarted");
 
             // Each dimension is flattened to a key=value string and all of them are stored as one
-            // string array; for example {os: win} becomes "os=win".
-            var st = workstation.TelemetryDimensions.Select(kv => $"{kv.Key}={kv.Value}").ToArray();
+            // string array; for example {os: win} becomes "os=win". Null dimensions are stored as
+            // an empty string, which GetWorkstations reads back as null.
+            var st = workstation.TelemetryDimensions?.Select(kv => $"{kv.Key}={kv.Value}").ToArray();
             ExactRegistrySettingsHelper.WriteExactServerRegistryKey(st, "Workstations", sanitizedWorkstationName, "TelemetryDimensions");
         }
 
@@ -664,8 +671,10 @@ namespace Jalnoza.RegistrySettings
         /// </summary>
         public string GetOsFriendlyName()
         {
-            var ntVersion = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
-            return $"{ntVersion?.GetValue("ProductName")} ({ntVersion?.GetValue("InstallationType")})";
+            using (var ntVersion = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+            {
+                return $"{ntVersion?.GetValue("ProductName")} ({ntVersion?.GetValue("InstallationType")})";
+            }
         }
 
         public string GetSingleUseFeedOverride()

@@ -129,6 +129,23 @@ namespace Jalnoza.Tests
         }
 
         [Fact]
+        public void InstallationIdWrittenWhileWaitingForTheMutexIsKept()
+        {
+            InstallServer();
+            var chosen = Guid.NewGuid();
+            System.Threading.Tasks.Task<Guid?> waiting;
+            using (Jalnoza.GlobalMutex.GlobalMutex.Acquire(TimeSpan.FromSeconds(5), "ExactInstallationIdPopulation"))
+            {
+                waiting = System.Threading.Tasks.Task.Run(() => _settings.GetInstallationId());
+                System.Threading.Thread.Sleep(500);
+                _settings.SetInstallationId(chosen);
+            }
+
+            Assert.Equal(chosen, waiting.Result);
+            Assert.Equal(chosen, _settings.GetInstallationId());
+        }
+
+        [Fact]
         public void WorkstationInstallationIdIsReadButNeverCreated()
         {
             Assert.Throws<InvalidOperationException>(() => _settings.GetInstallationId());
@@ -311,6 +328,10 @@ namespace Jalnoza.Tests
             Assert.Equal(string.Empty, workstations[1].StatusDetails);
             Assert.Equal(new Dictionary<string, string> { ["a"] = "b" }, workstations[1].TelemetryDimensions);
             Assert.Throws<ArgumentException>(() => _settings.AddOrUpdateWorkstation(new ExactWorkstationMachine { Name = " " }));
+
+            ExactRegistrySettingsHelper.WriteExactServerRegistryKey("WS-03", "Workstations", "WS-03", "Name");
+            _settings.AddOrUpdateWorkstation(_settings.Workstations.Single(w => w.Name == "WS-03"));
+            Assert.Null(_settings.Workstations.Single(w => w.Name == "WS-03").TelemetryDimensions);
         }
 
         [Fact]

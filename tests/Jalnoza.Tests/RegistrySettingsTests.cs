@@ -129,7 +129,7 @@ namespace Jalnoza.Tests
         }
 
         [Fact]
-        public void InstallationIdWrittenWhileWaitingForTheMutexIsKept()
+        public async System.Threading.Tasks.Task InstallationIdWrittenWhileWaitingForTheMutexIsKept()
         {
             InstallServer();
             var chosen = Guid.NewGuid();
@@ -141,7 +141,7 @@ namespace Jalnoza.Tests
                 _settings.SetInstallationId(chosen);
             }
 
-            Assert.Equal(chosen, waiting.Result);
+            Assert.Equal(chosen, await waiting);
             Assert.Equal(chosen, _settings.GetInstallationId());
         }
 

@@ -112,8 +112,8 @@ namespace Jalnoza.ChocolateyInterop
 
                 // Names are compared by local name only, so the Atom and OData namespaces need not be
                 // known. The last entry is taken if several arrive.
-                var element = root?.Elements().LastOrDefault(element1 => element1.Name.LocalName == "entry");
-                var property = element?.Descendants().FirstOrDefault(d => d.Name.LocalName == "properties");
+                var entry = root?.Elements().LastOrDefault(element => element.Name.LocalName == "entry");
+                var property = entry?.Descendants().FirstOrDefault(d => d.Name.LocalName == "properties");
                 // With no entry or no properties, every string is null, Published falls back to
                 // DateTimeOffset.MinValue and Version to null.
                 return new ChocolateyPackage
@@ -289,8 +289,7 @@ namespace Jalnoza.ChocolateyInterop
             if (sources == null) return null;
             var descendants = sources.Descendants();
             if (descendants == null) return null;
-            var releaseRing = descendants.FirstOrDefault(d => d.Attribute("id")?.Value == id);
-            return releaseRing;
+            return descendants.FirstOrDefault(d => d.Attribute("id")?.Value == id);
         }
 
         /// <summary>

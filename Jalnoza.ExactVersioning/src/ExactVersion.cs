@@ -203,36 +203,36 @@ namespace Jalnoza.ExactVersioning
             if ( other == null ) return 1;
 
             // begin result storage
-            int s;
-            int e;
-            int c;
+            int majorComparison;
+            int minorComparison;
+            int schemaComparison;
 
             // Compare Major
-            s = this.Major.CompareTo( other.Major );
+            majorComparison = this.Major.CompareTo( other.Major );
 
             // If Major differ, result
-            if ( s != 0 ) return s;
+            if ( majorComparison != 0 ) return majorComparison;
 
             // Compare Minor
-            e = this.Minor.CompareTo( other.Minor );
+            minorComparison = this.Minor.CompareTo( other.Minor );
             // If Minor differ, result
-            if ( e != 0 ) return e;
+            if ( minorComparison != 0 ) return minorComparison;
 
             // Only compare patch if we both have it
             if ( this.Patch.HasValue && other.Patch.HasValue )
             {
                 // Compare Patch
-                var p = this.Patch.Value.CompareTo( other.Patch.Value );
+                var patchComparison = this.Patch.Value.CompareTo( other.Patch.Value );
 
                 // If Patch differ, result
-                if ( p != 0 ) return p;
+                if ( patchComparison != 0 ) return patchComparison;
             }
 
             // Compare Schema
-            c = this.Schema.CompareTo( other.Schema );
+            schemaComparison = this.Schema.CompareTo( other.Schema );
 
             // If Schema differ, result, else go for Revision
-            return c == 0 ? this.Revision.CompareTo( other.Revision ) : c;
+            return schemaComparison == 0 ? this.Revision.CompareTo( other.Revision ) : schemaComparison;
         }
 
         public int CompareTo( object obj )
@@ -254,26 +254,22 @@ namespace Jalnoza.ExactVersioning
         {
             // Comparer.Default orders null before any instance and treats two nulls as equal, so
             // null < v is true without calling CompareTo on null.
-            var c = Comparer<ExactVersion>.Default;
-            return c.Compare( left, right ) < 0;
+            return Comparer<ExactVersion>.Default.Compare( left, right ) < 0;
         }
 
         public static bool operator >( ExactVersion left, ExactVersion right )
         {
-            var c = Comparer<ExactVersion>.Default;
-            return c.Compare( left, right ) > 0;
+            return Comparer<ExactVersion>.Default.Compare( left, right ) > 0;
         }
 
         public static bool operator <=( ExactVersion left, ExactVersion right )
         {
-            var c = Comparer<ExactVersion>.Default;
-            return c.Compare( left, right ) <= 0;
+            return Comparer<ExactVersion>.Default.Compare( left, right ) <= 0;
         }
 
         public static bool operator >=( ExactVersion left, ExactVersion right )
         {
-            var c = Comparer<ExactVersion>.Default;
-            return c.Compare( left, right ) >= 0;
+            return Comparer<ExactVersion>.Default.Compare( left, right ) >= 0;
         }
 
         public bool Equals( ExactVersion other )

@@ -80,15 +80,15 @@ namespace Jalnoza.RegistrySettings
 
         public static void WriteQuamevikRegistryKey(object value, params string[] path)
         {
-            var k = path.Length == 1
+            var keyPath = path.Length == 1
                     ? BaseQuamevikRegistryKey
                     : BaseQuamevikRegistryKey + "\\" + string.Join("\\", path.Take(path.Length - 1));
-            var v = path.LastOrDefault();
+            var valueName = path.LastOrDefault();
             // CreateSubKey creates any missing intermediate keys and opens the key writable. A
             // null value is stored as an empty string instead of being rejected.
-            using (var x = Registry.LocalMachine.CreateSubKey(k, true))
+            using (var key = Registry.LocalMachine.CreateSubKey(keyPath, true))
             {
-                x?.SetValue(((string)v), (value ?? string.Empty));
+                key?.SetValue(valueName, value ?? string.Empty);
             }
         }
 
@@ -99,13 +99,12 @@ namespace Jalnoza.RegistrySettings
                 throw new ArgumentException("path cannot be empty");
             }
 
-            const string baseKey = BaseMagicToolboxRegistryKey;
             // Reads from the current user's hive rather than the local machine, so the result
             // depends on which account runs the process.
             using (var k = Registry.CurrentUser.OpenSubKey(
                 path.Length == 1
-                    ? baseKey
-                    : baseKey + "\\" + string.Join("\\", path.Take(path.Length - 1))))
+                    ? BaseMagicToolboxRegistryKey
+                    : BaseMagicToolboxRegistryKey + "\\" + string.Join("\\", path.Take(path.Length - 1))))
             {
                 return k?.GetValue(path.LastOrDefault());
             }
@@ -176,10 +175,10 @@ namespace Jalnoza.RegistrySettings
         public static void DeleteQuamevikRegistryKey(params string[] path)
         {
             // Here every element is a subkey and none is a value name.
-            var k = BaseQuamevikRegistryKey + "\\" + string.Join("\\", path);
+            var keyPath = BaseQuamevikRegistryKey + "\\" + string.Join("\\", path);
             // Removes the key with its whole subtree. Passing false means a key that does not
             // exist is ignored instead of throwing.
-            Registry.LocalMachine.DeleteSubKeyTree(k, false);
+            Registry.LocalMachine.DeleteSubKeyTree(keyPath, false);
         }
 
         public static void DeleteQuamevikExactServerRegistryKey(params string[] path)

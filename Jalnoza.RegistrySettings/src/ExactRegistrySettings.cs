@@ -510,8 +510,8 @@ namespace Jalnoza.RegistrySettings
             // Each dimension is flattened to a key=value string and all of them are stored as one
             // string array; for example {os: win} becomes "os=win". Null dimensions are stored as
             // an empty string, which GetWorkstations reads back as null.
-            var st = workstation.TelemetryDimensions?.Select(kv => $"{kv.Key}={kv.Value}").ToArray();
-            ExactRegistrySettingsHelper.WriteExactServerRegistryKey(st, "Workstations", sanitizedWorkstationName, "TelemetryDimensions");
+            var dimensions = workstation.TelemetryDimensions?.Select(kv => $"{kv.Key}={kv.Value}").ToArray();
+            ExactRegistrySettingsHelper.WriteExactServerRegistryKey(dimensions, "Workstations", sanitizedWorkstationName, "TelemetryDimensions");
         }
 
         /// <summary>
@@ -532,7 +532,7 @@ namespace Jalnoza.RegistrySettings
                 // without '=' and entries with more than one '=' are dropped, so "a=b=c" is lost
                 // while "a=b" gives a mapped to b. The result stays null when no string array is
                 // stored.
-                var telem = telemetryDimensions?.Where(dim => !string.IsNullOrWhiteSpace(dim))
+                var dimensions = telemetryDimensions?.Where(dim => !string.IsNullOrWhiteSpace(dim))
                     .Where(dim => dim.Contains('='))
                     .Select(dim => dim.Split('='))
                     .Where(dim => dim.Length == 2)
@@ -551,7 +551,7 @@ namespace Jalnoza.RegistrySettings
                     StatusDetails = ExactRegistrySettingsHelper.ReadExactServerRegistryKey("Workstations", name, "StatusDetails")?.ToString() ?? string.Empty,
                     StatusDownloadStarted = DateTimeOffset.TryParse(ExactRegistrySettingsHelper.ReadExactServerRegistryKey("Workstations", name, "StatusDownloadStarted")?.ToString(), out var statusDownloadStartedValue) ? statusDownloadStartedValue : DateTimeOffset.MinValue,
                     StatusInstallationStarted = DateTimeOffset.TryParse(ExactRegistrySettingsHelper.ReadExactServerRegistryKey("Workstations", name, "StatusInstallationStarted")?.ToString(), out var statusInstallationStartedValue) ? statusInstallationStartedValue : DateTimeOffset.MinValue,
-                    TelemetryDimensions = telem
+                    TelemetryDimensions = dimensions
                 };
             });
 
@@ -701,7 +701,7 @@ namespace Jalnoza.RegistrySettings
         /// </summary>
         public bool IsWorkstationMarkedForReinstall(string workstation)
         {
-            return bool.TryParse(ExactRegistrySettingsHelper.ReadExactServerRegistryKey("Workstations", workstation, "MarkedForReinstall")?.ToString(), out var markForUpgrade) && markForUpgrade;
+            return bool.TryParse(ExactRegistrySettingsHelper.ReadExactServerRegistryKey("Workstations", workstation, "MarkedForReinstall")?.ToString(), out var markedForReinstall) && markedForReinstall;
         }
 
         public void MarkWorkstationForReinstallNextUpgrade(string workstation, bool markForReinstall)
